@@ -281,7 +281,7 @@ public class MainForm : Form
         if (string.IsNullOrEmpty(sessionCode)) { ShowError("Inserisci il codice sessione."); return; }
         if (string.IsNullOrEmpty(fullName)) { ShowError("Inserisci nome e cognome."); return; }
         // Only a minimal check: any text containing '@' is accepted.
-        if (string.IsNullOrEmpty(email) || !email.Contains('@')) { ShowError("Email non valida."); return; }
+        if (string.IsNullOrEmpty(email) || !email.Contains("@")) { ShowError("Email non valida."); return; }
 
         // Settings are saved before the server is contacted, so the entries are kept even if the
         // join fails.
@@ -508,9 +508,9 @@ public class MainForm : Form
                 // Tray icon
                 SetupTrayIcon();
 
-                // Hide our window
-                Hide();
+                // Hide our window (ShowInTaskbar recreates the handle, so it is set first)
                 ShowInTaskbar = false;
+                Hide();
             }));
         });
     }

@@ -24,3 +24,15 @@ internal enum SupportedBrowser
     Edge,
     Firefox,
 }
+
+internal static class SessionEndReasonExtensions
+{
+    /// Testo mostrato nella schermata finale per ciascun motivo.
+    public static string Message(this SessionEndReason reason) => reason switch
+    {
+        SessionEndReason.MeetWindowClosed => "Hai lasciato la riunione Meet: la sessione è terminata.",
+        SessionEndReason.BrowserCrashed   => "Il browser si è chiuso inaspettatamente: la sessione è stata interrotta.",
+        SessionEndReason.DesktopSwitched  => "È stato rilevato un cambio di desktop (UAC o blocco schermo): la sessione è stata interrotta.",
+        _                                 => "La sessione è stata terminata.",
+    };
+}
