@@ -6,4 +6,4 @@ cd "$(dirname "$0")"
 mono stubs/server/bin/Debug/net48/Server.exe "${MEETGUARD_PORT:-5080}" $MEETGUARD_SERVER_ARGS &
 server=$!
 trap 'kill $server' EXIT
-ProgramFiles="$PWD/stubs/browser" LD_LIBRARY_PATH="$PWD/stubs/user32" mono src/bin/Debug/net48/MeetGuard.exe "$@"
+MONO_WINFORMS_XIM_STYLE=disabled ProgramFiles="$PWD/stubs/browser" LD_LIBRARY_PATH="$PWD/stubs/user32" mono src/bin/Debug/net48/MeetGuard.exe "$@"

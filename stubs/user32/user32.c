@@ -252,7 +252,7 @@ static void *hook_loop(void *unused)
 {
     (void)unused;
     Display *d = dpy();
-    int opcode, event, error, major = 2, minor = 0, alt = 0;
+    int opcode, event, error, major = 2, minor = 2, alt = 0;
     if (!XQueryExtension(d, "XInputExtension", &opcode, &event, &error) || XIQueryVersion(d, &major, &minor) != Success)
         return NULL;
     unsigned char bits[XIMaskLen(XI_LASTEVENT)] = { 0 };
