@@ -46,7 +46,11 @@ internal static class Server
         {
             var ctx = listener.GetContext();
             try { Handle(ctx); }
-            catch (Exception ex) { Reply(ctx, 400, new { error = "bad_request", message = ex.Message }); }
+            catch (Exception ex)
+            {
+                try { Reply(ctx, 400, new { error = "bad_request", message = ex.Message }); }
+                catch (Exception) { } // the answer was already sent
+            }
         }
 
         void Handle(HttpListenerContext ctx)
