@@ -17,10 +17,17 @@ public class LockdownTests
         var app = new RunningForm();
         app.Join(server.Url, "NQRP5D");
         Assert.True(Harness.Until(() => app.InLockdown, 40), app.Error);
+        Assert.True(Harness.Until(() => MeetTitle(app).Contains("Meet – abc-defg-hij"), 10), MeetTitle(app));
         return app;
     }
 
     private static void Run(string command, string args) => Process.Start(command, args)!.WaitForExit();
+
+    /// <summary>Types into the Meet page, as the trainee would with the browser in front.</summary>
+    private static void TypeInMeet(RunningForm app, string keys) =>
+        Run("xdotool", $"windowfocus --sync {app.On(() => Browser(app).BrowserWindowHandle)} sleep 2 {keys}");
+
+    private static string MeetTitle(RunningForm app) => app.On(() => NativeMethods.GetWindowTitle(Browser(app).BrowserWindowHandle));
 
     private static BrowserLauncher Browser(RunningForm app) => app.Field<BrowserLauncher>("_browserLauncher");
 
@@ -29,7 +36,6 @@ public class LockdownTests
     {
         using var server = new StubServer();
         using var app = Lockdown(server);
-        Assert.True(Harness.Until(() => app.On(() => NativeMethods.GetWindowTitle(Browser(app).BrowserWindowHandle)).Contains("Meet – abc-defg-hij"), 10));
         Assert.Equal("MeetGuard — Sicurezza sul lavoro [NQRP5D]", app.On(() => app.Field<NotifyIcon>("_trayIcon").Text));
         Assert.Equal(Screen.AllScreens.Length - 1, app.On(() => Application.OpenForms.OfType<BlackoutForm>().Count(f => f.Visible)));
         Assert.True(server.WaitFor(l => l.StartsWith("HEARTBEAT NQRP5D Mario Rossi lockdown=True meet=True")));
@@ -86,13 +92,24 @@ public class LockdownTests
         string expected = trigger == "close" ? "Il browser è stato chiuso: la sessione è terminata." : reason.Message();
         try
         {
-            if (trigger == "leave") Run("xdotool", "key Tab Return");
+            if (trigger == "leave") TypeInMeet(app, "key Tab Return");
             if (trigger == "saver") Run("xset", "s activate");
-            if (trigger == "close") Run("xdotool", "key ctrl+w");
+            if (trigger == "close") TypeInMeet(app, "key ctrl+w");
             Assert.True(Harness.Until(() => app.EndMessage == expected, 15), app.EndMessage);
         }
         finally { Run("xset", "s reset"); }
-        Assert.True(server.WaitFor(l => l == $"LEAVE NQRP5D Mario Rossi {reason}"));
+        Assert.True(server.WaitFor(l => l == $"LEAVE NQRP5D Mario Rossi {reason}"), string.Join("\n", server.Lines));
+    }
+
+    [Fact]
+    public void AMeetThatComesBackInTimeEndsNothing()
+    {
+        using var server = new StubServer();
+        using var app = Lockdown(server);
+        TypeInMeet(app, "key Tab Return");
+        Assert.True(Harness.Until(() => !MeetTitle(app).Contains("Meet –"), 2));
+        Run("xdotool", "sleep 1 key alt+Left");
+        Assert.False(Harness.Until(() => !app.InLockdown, 6), app.EndMessage);
     }
 
     [Fact]

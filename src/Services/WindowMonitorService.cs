@@ -19,6 +19,7 @@ internal sealed class WindowMonitorService : IDisposable
     private BrowserLauncher? _browser;
     private IntPtr _lastViolator = IntPtr.Zero;
     private int _ticksOffMeet;
+    private bool _meetShown;
     private int _ticksGone;
     private volatile bool _stopped = true;
 
@@ -59,7 +60,10 @@ internal sealed class WindowMonitorService : IDisposable
         if (_ticksGone > 0) return;
         if (InputDesktopName() != "Default") { End(SessionEndReason.DesktopSwitched); return; }
 
-        _ticksOffMeet = GetWindowTitle(hWnd).IndexOf(MeetingCode(), StringComparison.OrdinalIgnoreCase) >= 0 ? 0 : _ticksOffMeet + 1;
+        // Conta solo dopo che il titolo ha mostrato la riunione: la pagina può essere ancora in caricamento.
+        bool onMeet = GetWindowTitle(hWnd).IndexOf(MeetingCode(), StringComparison.OrdinalIgnoreCase) >= 0;
+        _meetShown |= onMeet;
+        _ticksOffMeet = onMeet || !_meetShown ? 0 : _ticksOffMeet + 1;
         if (_ticksOffMeet >= TitleGraceTicks) { End(SessionEndReason.MeetWindowClosed); return; }
 
         IntPtr fg = GetForegroundWindow();
