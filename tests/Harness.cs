@@ -114,10 +114,11 @@ internal sealed class RunningForm : IDisposable
         return button != null;
     }), seconds);
 
+    public bool IsOpen => On(() => Application.OpenForms.Cast<Form>().Contains(Form));
 
     public void Dispose()
     {
-        if (On(() => !Application.OpenForms.Cast<Form>().Contains(Form))) return;
+        if (!IsOpen) return;
         EndSession(SessionEndReason.UserRequest);
         On(() => Form.Close());
     }

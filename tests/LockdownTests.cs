@@ -175,6 +175,6 @@ public class LockdownTests
         // The end panel is hidden now, where PerformClick does nothing: the click is raised as it would come.
         app.On(() => typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(buttons.Single(b => b.Text == "Chiudi MeetGuard"), new object[] { EventArgs.Empty }));
-        Assert.True(Harness.Until(() => app.On(() => !Application.OpenForms.Cast<Form>().Contains(app.Form)), 5));
+        Assert.True(Harness.Until(() => !app.IsOpen, 5));
     }
 }
