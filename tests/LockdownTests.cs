@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
@@ -112,19 +113,32 @@ public class LockdownTests
         Assert.False(Harness.Until(() => !app.InLockdown, 6), app.EndMessage);
     }
 
-    [Fact]
-    public void NoBrowserEndsTheSessionWithAMessage()
+    [Theory]
+    [InlineData(null, "Nessun browser supportato")]
+    [InlineData("not executable", "Impossibile avviare il browser: ")]
+    [InlineData("exec sleep 60", "Il browser non ha aperto la finestra della riunione")]
+    public void ABrowserThatCannotOpenTheMeetEndsTheSessionWithAMessage(string? chrome, string message)
     {
         string programFiles = Environment.GetEnvironmentVariable("ProgramFiles")!;
-        Environment.SetEnvironmentVariable("ProgramFiles", Harness.Root);
+        string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        string exe = Path.Combine(root, "Google", "Chrome", "Application", "chrome.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
+        if (chrome != null) File.WriteAllText(exe, "#!/bin/sh\n" + chrome + "\n");
+        if (chrome?.StartsWith("exec") == true) Run("chmod", "+x " + exe);
+        Environment.SetEnvironmentVariable("ProgramFiles", root);
         try
         {
             using var server = new StubServer();
             using var app = new RunningForm();
             app.Join(server.Url, "NQRP5D");
-            Assert.True(Harness.Until(() => app.EndMessage.StartsWith("Nessun browser supportato"), 10), app.EndMessage);
+            Assert.True(Harness.Until(() => app.EndMessage.StartsWith(message), 40), app.EndMessage);
+            Assert.True(server.WaitFor(l => l == "LEAVE NQRP5D Mario Rossi BrowserCrashed"), string.Join("\n", server.Lines));
         }
-        finally { Environment.SetEnvironmentVariable("ProgramFiles", programFiles); }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ProgramFiles", programFiles);
+            Directory.Delete(root, true);
+        }
     }
 
     [Fact]

@@ -481,16 +481,25 @@ public class MainForm : Form
         _ = Task.Run(() =>
         {
             // Runs on a thread-pool thread; everything that touches controls or services is
-            // marshalled back to the UI thread through BeginInvoke below.
-            _browserLauncher!.Launch(join.MeetLink);
+            // marshalled back to the UI thread through BeginInvoke below. A launch that throws
+            // is reported there.
+            string? launchError = null;
+            try { _browserLauncher!.Launch(join.MeetLink); }
+            catch (Exception ex) { launchError = ex.Message; }
 
             BeginInvoke(new Action(() =>
             {
-                // If the browser never produced a window, lockdown stays half-started:
-                // _isInLockdown is already true, but no hook, monitor, overlay or heartbeat is
-                // active, and the form stays visible.
-                if (_browserLauncher == null ||
-                    _browserLauncher.BrowserWindowHandle == IntPtr.Zero) return;
+                // The session may already have ended (e.g. no browser found). If the browser
+                // could not start or never produced a window, the session ends with a message
+                // instead of staying half-started.
+                if (_browserLauncher == null) return;
+                if (_browserLauncher.BrowserWindowHandle == IntPtr.Zero)
+                {
+                    EndSessionWithMessage(launchError != null
+                        ? "Impossibile avviare il browser: " + launchError
+                        : "Il browser non ha aperto la finestra della riunione: la sessione è terminata.");
+                    return;
+                }
 
                 _keyboardHook!.Activate();
                 _windowMonitor!.AuthorizedMeetUrl = join.MeetLink;
@@ -517,9 +526,11 @@ public class MainForm : Form
 
     private void SetupTrayIcon()
     {
+        var trayText = $"MeetGuard — {_sessionTitle} [{_sessionCode}]";
         _trayIcon = new NotifyIcon
         {
-            Text = $"MeetGuard — {_sessionTitle} [{_sessionCode}]",
+            // NotifyIcon refuses a text longer than 63 characters, so a long title is cut.
+            Text = trayText.Length > 63 ? trayText.Substring(0, 63) : trayText,
             Icon = SystemIcons.Shield,
             Visible = true
         };

@@ -41,18 +41,20 @@ internal sealed class BrowserLauncher : IDisposable
             ? $"--kiosk --new-instance --profile \"{_profileDir}\" \"{meetLink}\""
             : $"--kiosk --no-first-run --user-data-dir=\"{_profileDir}\" \"{meetLink}\"";
 
-        _process = new Process
+        // Kept only once started: a process that failed to start has no state to ask.
+        var process = new Process
         {
             StartInfo = new ProcessStartInfo(found.path, args) { UseShellExecute = false },
             EnableRaisingEvents = true
         };
-        _process.Exited += (_, _) =>
+        process.Exited += (_, _) =>
         {
             if (_killing) return;
             WindowMonitor?.Stop();
             OnSessionEnded?.Invoke("Il browser è stato chiuso: la sessione è terminata.");
         };
-        _process.Start();
+        process.Start();
+        _process = process;
 
         // Attende fino a 30 s una finestra visibile di primo livello del processo avviato.
         for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline && !_process.HasExited; Thread.Sleep(250))
