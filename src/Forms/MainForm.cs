@@ -380,7 +380,7 @@ public class MainForm : Form
                 {
                     try
                     {
-                        using var bodyDoc = System.Text.Json.JsonDocument.Parse(bodyText);
+                        using var bodyDoc = JsonDocument.Parse(bodyText);
                         var bodyRoot = bodyDoc.RootElement;
                         if (bodyRoot.TryGetProperty("error", out var err) &&
                             err.GetString() == "client_outdated")
@@ -391,7 +391,7 @@ public class MainForm : Form
                             return new JoinResult { Error = "Versione MeetGuard non più supportata. Scarica la nuova versione." };
                         }
                     }
-                    catch (System.Text.Json.JsonException) { }
+                    catch (JsonException) { }
                 }
                 return new JoinResult { Error = $"Errore server (HTTP {(int)postResp.StatusCode})" };
             }
@@ -698,7 +698,7 @@ public class MainForm : Form
             if (!resp.IsSuccessStatusCode) return;
 
             var body = await resp.Content.ReadAsStringAsync();
-            using var doc = System.Text.Json.JsonDocument.Parse(body);
+            using var doc = JsonDocument.Parse(body);
             var root = doc.RootElement;
 
             // Proceeds only when updateAvailable is a JSON true. A non-boolean value makes
