@@ -190,7 +190,7 @@ public class MainForm : Form
     {
         _endPanel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(30), Visible = false };
 
-        var lblIcon = new Label
+        var lblTitle = new Label
         {
             Text = "Sessione terminata",
             Font = new Font("Segoe UI", 18f, FontStyle.Bold),
@@ -198,7 +198,7 @@ public class MainForm : Form
             AutoSize = true,
             Location = new Point(30, 30)
         };
-        _endPanel.Controls.Add(lblIcon);
+        _endPanel.Controls.Add(lblTitle);
 
         _lblEndMessage = new Label
         {
