@@ -167,7 +167,7 @@ public class MainForm : Form
         // Version footnote
         var lblVersion = new Label
         {
-            Text = "v2.0-Windows — Contoso Software",
+            Text = $"v{ClientVersion} — Contoso Software",
             Dock = DockStyle.Bottom,
             TextAlign = ContentAlignment.MiddleCenter,
             ForeColor = Color.FromArgb(154, 160, 166),
